@@ -42,6 +42,8 @@ using Random = UnityEngine.Random;
 using Texts = System.Collections.Generic.Dictionary<string, (string Name, string French, string English)>;
 using UiImages = SwarmKit.UI.Services.UiImages;
 
+[assembly: MelonInfo(typeof(SwarmKit.Jackpot.JackpotMod), "Jackpot", SwarmKit.BuildStamp.Version, "SwarmKit")]
+
 namespace SwarmKit.Jackpot;
 
 /// <summary>
@@ -543,10 +545,10 @@ public sealed class JackpotMod : SwarmKitMod
             return;
         }
 
-        draw = null;
+        draw = Requested();
         win = draw != null;
-        // Without auto spin, the host returns here every frame.
-        tick = (_autoSpin?.Value ?? false) && _clock >= _next;
+        // Without auto spin, only a key gets the host past here.
+        tick = Input.GetKeyDown(SpinKey) || (_autoSpin?.Value ?? false) && _clock >= _next;
         if (draw == null && !tick) return;
         var rng = new System.Random();
         if (draw == null)

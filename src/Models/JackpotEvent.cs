@@ -1,31 +1,8 @@
 using MelonLoader;
-using SwarmKit.Divine;
-using SwarmKit.Economy;
 using SwarmKit.Services;
-using Il2CppInterop.Runtime.Injection;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Il2CppContent.Gameplay.MK8.UI.Texts.Pop_Up;
-using Il2CppContent.Scripts.Instances.Gameplay;
-using Il2CppContent.Scripts.Managers;
-using Il2CppContent.Scripts.Data_Management.Attacks;
-using Il2CppContent.Scripts.Data_Management.Pickups;
-using Il2CppContent.Scripts.Data_Management.Entities.Stats;
-using Il2CppContent.Scripts.Data_Management.Items;
-using Il2CppContent.Scripts.Effects;
-using Il2CppContent.Scripts.Instances;
-using Il2CppContent.Scripts.Instances.Attacks;
-using Il2CppContent.Scripts.Instances.Items;
 using Il2CppContent.Scripts.Instances.Entities.Allies.Players;
-using Il2CppContent.Scripts.Instances.Entities.Enemies;
-using Il2CppContent.Scripts.Instances.Entities.Stats;
-using Il2CppContent.Scripts.Instances.Obstacles;
-using Il2CppContent.Scripts.Instances.Pickups;
-using Il2CppContent.Scripts.Instances.Towers;
-using Il2CppContent.Scripts.Pooling.Gadgets;
-using Il2CppContent.Scripts.UI.DisplayUI;
-using PopUp = Il2CppContent.Gameplay.MK8.UI.Texts.Pop_Up;
 
 namespace SwarmKit.Jackpot.Models;
 

@@ -15,6 +15,7 @@ using Il2CppTMPro;
 
 using SwarmKit.Jackpot.Models;
 using SwarmKit.UI.Services;
+using Random = UnityEngine.Random;
 
 namespace SwarmKit.Jackpot.Services;
 
@@ -67,7 +68,7 @@ internal sealed class SlotMachine
 
     internal bool Busy { get; private set; }
 
-    internal void Spin(Sprite[][] symbols, int[] results, string name, bool lost)
+    internal void Spin(Sprite[][] symbols, int[] results, string name, bool lost = false)
     {
         _symbols = symbols;
         _results = results;

@@ -20,6 +20,7 @@ using Il2CppContent.Scripts.Utils.TemEnumHandler;
 
 using SwarmKit.Data.Services;
 using SwarmKit.Services;
+using Object = UnityEngine.Object;
 
 namespace SwarmKit.Jackpot.Services;
 
