@@ -116,8 +116,8 @@ public static class Program
                 Engine.Press(key, held);
             }
             Engine.Frame();
-            // A client keeps to real time (sixty times as fast), so that the host's messages come during its play.
-            if (options.Mode == RunMode.CoopClient) Thread.Sleep(1);
+            // Coop keeps to real time (sixty times as fast) on both sides, so that the host's spins come during the client's play.
+            if (options.Mode != RunMode.Solo) Thread.Sleep(1);
         }
         if (options.Mode == RunMode.CoopClient) Engine.Run(10);
     }

@@ -69,6 +69,8 @@ namespace Il2CppMirror
         private static int _lastId;
 
         public static bool active { get; private set; }
+        /// <summary>Stand-in only: a message has come and waits for the next frame.</summary>
+        public static bool Waiting => !Inbox.IsEmpty;
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new();
 
         /// <summary>Listens on this machine's loopback, on the port given.</summary>
@@ -131,6 +133,8 @@ namespace Il2CppMirror
         private static Link _link;
 
         public static bool isConnected => _link is { Closed: false };
+        /// <summary>Stand-in only: a message has come and waits for the next frame.</summary>
+        public static bool Waiting => !Inbox.IsEmpty;
         public static event Action OnConnectedEvent;
 
         /// <summary>Connects to a server on this machine's loopback, on the port given; false when none answers.</summary>

@@ -84,7 +84,7 @@ public static class Engine
     /// <summary>Presses a key during the next frame, with the modifiers held.</summary>
     public static void Press(KeyCode key, params KeyCode[] held) => Pressed.Add((key, held));
 
-    /// <summary>An empty scene at time 0.</summary>
+    /// <summary>An empty scene; time goes on, as it does in one process.</summary>
     public static void Reset()
     {
         foreach (var go in Scene.ToArray()) Object.DestroyImmediate(go);
@@ -94,7 +94,6 @@ public static class Engine
         Pressed.Clear();
         Input.Down.Clear();
         Input.Held.Clear();
-        Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0;
         Time.timeScale = 1;
     }
 

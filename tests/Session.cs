@@ -47,6 +47,15 @@ internal static class Session
         File.WriteAllText(Prefs, string.Join('\n', lines));
     }
 
+    /// <summary>Starts the game and a run with no UserData folder, as a new user does.</summary>
+    internal static void StartFresh(Options options)
+    {
+        if (MelonHost.Loaded.Count > 0) Program.Stop();
+        if (Directory.Exists(Path.Combine(Folder, "UserData"))) Directory.Delete(Path.Combine(Folder, "UserData"), true);
+        Program.Start(options);
+        _mark = Output.Lines.Length;
+    }
+
     /// <summary>Only this event can be drawn, and no losing spin.</summary>
     internal static (string, string, string)[] Only(string key) =>
         [("SwarmKit_Jackpot_Odds", "*", "0.0"), ("SwarmKit_Jackpot_Odds", key, "100.0")];
