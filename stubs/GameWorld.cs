@@ -158,23 +158,27 @@ namespace Il2CppContent.Scripts.Instances.Spawners.Enemies
                 + $"hp {hp.Min():0}–{hp.Max():0}, damage {damage.Min():0}–{damage.Max():0}, speed ×{spawned.Max(e => e.SpeedMultiplier):0.##}");
         }
 
+        /// <summary>One step of a wave's coroutine: its delay, then its units.</summary>
+        internal bool Step(RoundElementData wave, ref int state, ref object current)
+        {
+            if (state == 0 && wave.delay > 0) { state = 1; current = new WaitForSeconds(wave.delay); return true; }
+            if (state == 2) return false;
+            state = 2;
+            SpawnWave(wave);
+            return false;
+        }
+
         public sealed class _WaveSpawnCoroutine_d__98 : IEnumerator
         {
             public EnemySpawner __4__this;
             public RoundElementData waveData;
             private int _state;
+            private object _current;
 
-            public object Current { get; private set; }
+            public object Current => _current;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public bool MoveNext()
-            {
-                if (_state == 0 && waveData.delay > 0) { _state = 1; Current = new WaitForSeconds(waveData.delay); return true; }
-                if (_state == 2) return false;
-                _state = 2;
-                __4__this.SpawnWave(waveData);
-                return false;
-            }
+            public bool MoveNext() => __4__this.Step(waveData, ref _state, ref _current);
 
             public void Reset() { }
         }
@@ -198,18 +202,12 @@ namespace Il2CppContent.Scripts.Instances.Spawners.Enemies
             public EnemySpawnerCoop __4__this;
             public RoundElementData waveData;
             private int _state;
+            private object _current;
 
-            public object Current { get; private set; }
+            public object Current => _current;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public bool MoveNext()
-            {
-                if (_state == 0 && waveData.delay > 0) { _state = 1; Current = new WaitForSeconds(waveData.delay); return true; }
-                if (_state == 2) return false;
-                _state = 2;
-                __4__this.SpawnWave(waveData);
-                return false;
-            }
+            public bool MoveNext() => __4__this.Step(waveData, ref _state, ref _current);
 
             public void Reset() { }
         }
