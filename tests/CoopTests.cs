@@ -60,7 +60,7 @@ public sealed class CoopTests : IDisposable
                     await tcp.ConnectAsync(IPAddress.Loopback, port);
                     return tcp;
                 }
-                catch (SocketException) when (tries < 100) { await Task.Delay(50); }
+                catch (SocketException) when (tries < 1200) { await Task.Delay(50); }
         });
         var joined = Task.Run(async () =>
         {

@@ -35,9 +35,3 @@ public static class PreferenceTexts
         }
     }
 }
-
-public static class Il2CppLists
-{
-    /// <summary>A managed copy of an Il2Cpp list.</summary>
-    public static List<T> ToManaged<T>(this Il2CppSystem.Collections.Generic.List<T> list) => list == null ? null : new List<T>(list);
-}
