@@ -16,7 +16,6 @@ namespace SwarmKit.Jackpot.Tests;
 
 public sealed class CoopTests : IDisposable
 {
-    private static readonly Options Developer = new(Debug: true);
     private TcpClient _peer;
     private StreamReader _in;
     private StreamWriter _out;

@@ -41,7 +41,7 @@ public sealed class LoadTests
     [Fact]
     public void AutoSpinDefaultsToOffForADeveloper()
     {
-        StartFresh(new Options(Debug: true));
+        StartFresh(Developer);
         Program.Stop();
         Assert.Contains("AutoSpin = false", File.ReadAllText(Prefs));
         StartFresh(new Options());

@@ -17,16 +17,16 @@ public sealed class RuleTests
     [Fact]
     public void LosingChanceDropsWithLuckToFivePercent()
     {
-        Start(new Options(Debug: true, Luck: 47.5f));
+        Start(Developer with { Luck = 47.5f });
         Assert.Contains("[Jackpot] Jackpot : chance 47.5, tirage perdant 29.2 %", Press(6, KeyCode.F6));
-        Start(new Options(Debug: true, Luck: 120));
+        Start(Developer with { Luck = 120 });
         Assert.Contains("[Jackpot] Jackpot : chance 120, tirage perdant 5 %", Press(6, KeyCode.F6));
     }
 
     [Fact]
     public void NothingSpinsWhenEveryWeightIsZero()
     {
-        Start(new Options(Debug: true), ("SwarmKit_Jackpot_Odds", "*", "0.0"));
+        Start(Developer, ("SwarmKit_Jackpot_Odds", "*", "0.0"));
         var lines = Press(6, KeyCode.F6);
         Assert.Contains("[Jackpot] Jackpot : chance 0, tirage perdant 0 %", lines);
         Assert.DoesNotContain(lines, l => l.StartsWith("[HUD] Résultat"));
@@ -35,7 +35,7 @@ public sealed class RuleTests
     [Fact]
     public void HordesWeighNothingWithoutHordeSpecies()
     {
-        Start(new Options(Debug: true), Only("Horde8"));
+        Start(Developer, Only("Horde8"));
         GameManager.Instance.Data.Enemies.RemoveAll(t => t.category == EnemyTemSo.EnemyCategory.Group);
         typeof(JackpotMod).GetField("_hordeSpecies", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         var lines = Press(6, KeyCode.F6);

@@ -15,6 +15,8 @@ internal static class Session
 {
     internal static readonly string Folder = Path.Combine(Path.GetTempPath(), $"jackpot-tests-{Environment.ProcessId}");
     internal static string Prefs => Path.Combine(Folder, "UserData", "MelonPreferences.cfg");
+    /// <summary>A developer's game: MelonLoader in debug mode, so only the keys spin.</summary>
+    internal static readonly Options Developer = new(Debug: true);
     private static string _defaults;
     private static int _mark;
 
@@ -29,7 +31,7 @@ internal static class Session
     {
         if (_defaults == null)
         {
-            if (Directory.Exists(Path.Combine(Folder, "UserData"))) Directory.Delete(Path.Combine(Folder, "UserData"), true);
+            ClearUserData();
             Program.Start(new Options(Seconds: 0));
             Program.Stop();
             _defaults = File.ReadAllText(Prefs);
@@ -50,10 +52,9 @@ internal static class Session
     /// <summary>Starts the game and a run with no UserData folder, as a new user does.</summary>
     internal static void StartFresh(Options options)
     {
-        if (MelonHost.Loaded.Count > 0) Program.Stop();
-        if (Directory.Exists(Path.Combine(Folder, "UserData"))) Directory.Delete(Path.Combine(Folder, "UserData"), true);
-        Program.Start(options);
-        _mark = Output.Lines.Length;
+        Stop();
+        ClearUserData();
+        Launch(options);
     }
 
     /// <summary>Only this event can be drawn, and no losing spin.</summary>
@@ -63,10 +64,26 @@ internal static class Session
     /// <summary>Starts the game and a run with the default preferences, but for the settings given.</summary>
     internal static void Start(Options options = null, params (string Category, string Key, string Value)[] settings)
     {
-        if (MelonHost.Loaded.Count > 0) Program.Stop();
+        Stop();
         options ??= new Options();
         // A developer's AutoSpin is left to its default, which debug mode turns off.
         Settings(options.Debug ? [.. settings, ("SwarmKit_Jackpot", "AutoSpin", null)] : settings);
+        Launch(options);
+    }
+
+    /// <summary>The game of the previous test, if still going, quits.</summary>
+    private static void Stop()
+    {
+        if (MelonHost.Loaded.Count > 0) Program.Stop();
+    }
+
+    private static void ClearUserData()
+    {
+        if (Directory.Exists(Path.Combine(Folder, "UserData"))) Directory.Delete(Path.Combine(Folder, "UserData"), true);
+    }
+
+    private static void Launch(Options options)
+    {
         Program.Start(options);
         _mark = Output.Lines.Length;
     }

@@ -17,8 +17,6 @@ namespace SwarmKit.Jackpot.Tests;
 
 public sealed class SoloTests
 {
-    private const string Odds = "SwarmKit_Jackpot_Odds";
-    private static readonly Options Developer = new(Debug: true);
 
     [Fact]
     public void AutoSpinComesAfterFirstSpinThenEveryInterval()
@@ -91,8 +89,6 @@ public sealed class SoloTests
         peach.pickupName = "Peach of the day";
         peach.id = 70;
         Assert.Contains(Press(6, KeyCode.Alpha7, KeyCode.LeftControl), l => l.StartsWith("[Game] pickup « Peach of the day » at"));
-        peach.pickupName = "Momo";
-        peach.id = 7;
     }
 
     [Fact]
