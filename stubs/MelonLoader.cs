@@ -197,7 +197,6 @@ namespace MelonLoader
                 Identifier = identifier,
                 DisplayName = display_name ?? identifier,
                 Description = description,
-                DefaultValue = default_value,
                 Value = MelonPreferences.TryRead<T>(Identifier, identifier, out var stored) ? stored : default_value,
             };
             Entries.RemoveAll(e => e.Identifier == identifier);
@@ -219,7 +218,6 @@ namespace MelonLoader
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
         internal override TomlValue Serialize() => TomletMain.ValueFrom(typeof(T), Value);
     }
 }

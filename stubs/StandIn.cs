@@ -55,7 +55,6 @@ public static class Engine
         Time.unscaledTime += seconds;
         Time.deltaTime = seconds * Time.timeScale;
         Time.time += Time.deltaTime;
-        Time.frameCount++;
 
         Polling?.Invoke();
         foreach (var go in Scene.ToArray())

@@ -279,7 +279,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public enum KeyCode
@@ -310,7 +309,6 @@ namespace UnityEngine
         public int width { get; private set; }
         public int height { get; private set; }
         public void SetPixels(Il2CppStructArray<Color> colors) => _pixels = colors.ToArray();
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
 
         /// <summary>Reads a PNG's size from its header; the pixels stay blank.</summary>
