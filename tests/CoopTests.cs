@@ -89,6 +89,9 @@ public sealed class CoopTests : IDisposable
         Assert.Contains(cherry, l => l.StartsWith("[Game] coop loot for player index 1: Sakura cherry at"));
         Assert.Contains("[Jackpot] Jackpot : 1 objet(s) par joueur — joueur 11 → index 0, joueur 12 → index 1.", cherry);
 
+        // Cargo has no odds in coop but a key forces it: the crates go around the local coop player.
+        Assert.Contains("[Jackpot] Jackpot : 12 caisse(s) posée(s).", Press(6, KeyCode.Alpha6, KeyCode.LeftAlt));
+
         var horde = Press(12, KeyCode.Alpha1, KeyCode.LeftShift);
         var registered = Array.FindIndex(horde, l => l.StartsWith("[Game] coop pool: visuals"));
         var wave = Array.FindIndex(horde, l => l.StartsWith("[Game] wave"));

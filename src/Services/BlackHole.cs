@@ -111,7 +111,7 @@ internal sealed class BlackHole
         }
 
         // Le propre VFX d'invincibilité du jeu, copié, remis d'aplomb, teinté en violet et agrandi de 50%.
-        if (_glow) Object.Destroy(_glow);
+        if (_glow) { Release(_glow, 0f); Object.Destroy(_glow); }
         _glow = Glow(player);
         if (_glow == null) Build(); // repli : disque dessiné par SwarmKit
         else if (_root != null) _root.SetActive(false);
@@ -182,10 +182,18 @@ internal sealed class BlackHole
             foreach (ParticleSystem p in _glow.GetComponentsInChildren<ParticleSystem>(true)) p.Stop(true);
             // The 1.5 s delay lets the stopped particles finish fading before the copy is
             // destroyed.
+            Release(_glow, 1.5f);
             Object.Destroy(_glow, 1.5f);
         }
         // Clearing the field means a later Open will not destroy this still-fading copy.
         _glow = null;
+    }
+
+    /// <summary>Reading <c>materials</c> in Glow made the copy's own instances: Unity leaves them to us.</summary>
+    private static void Release(GameObject glow, float delay)
+    {
+        foreach (Renderer renderer in glow.GetComponentsInChildren<Renderer>(true))
+            foreach (Material material in renderer.materials) Object.Destroy(material, delay);
     }
 
     /// <summary>

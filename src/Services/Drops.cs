@@ -193,7 +193,7 @@ internal static class Drops
     /// <summary>Fait apparaître des caisses du jeu autour du joueur (le pool vit dans le BreakableSpawner).</summary>
     internal static int Crates(int count, float radius)
     {
-        var player  = Game.LocalPlayer;
+        var player  = Coop.Me();
         var spawner = Game.Spawner?.GetBreakableSpawner();
         var pool    = spawner?.BreakablePool;
         // Returns 0 when any link in the chain is missing.

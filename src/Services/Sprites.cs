@@ -25,7 +25,7 @@ internal static class Sprites
         if (Mathf.Abs(Mathf.Abs(x) - Mathf.Abs(y)) < 0.08f)             // croix en X
             return dark;
         float strake = ((y + 0.8f) * 4) % 1;                            // planches horizontales, joint sombre entre deux
-        return strake < 0.06f ? dark : wood * (0.9f + 0.1f * strake);
+        return strake < 0.06f ? dark : (wood * (0.9f + 0.1f * strake)) with { a = 1 };
     });
 
     /// <summary>Un disque de la couleur donnée, bordé de blanc, mis en cache par couleur.</summary>
