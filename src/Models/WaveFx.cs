@@ -29,7 +29,7 @@ internal sealed record WaveFx(bool OneLuma = false, Action<EnemyTem> Buff = null
     internal static void Register(int id, WaveFx fx) => ById[id] = fx;
 
     internal static void Enter(RoundElementData data)
-        => _current = data is not null && ById.TryGetValue(((WaveElementData)data).ID, out var f) ? f : null;
+        => _current = data is not null && ById.TryGetValue(data.ID, out var f) ? f : null;
 
     internal static void Before(ref EnemyPool.EnemySpawnData spawnData)
     {

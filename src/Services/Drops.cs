@@ -57,16 +57,16 @@ internal static class Drops
 
     /// <summary>Les soins, de la fiole au poulet rôti.</summary>
     internal static List<PickupSo> Recoveries =>
-        GameDb.Pickups?.recoveryPickups.ToManaged().Select(p => (PickupSo)p).ToList() ?? [];
+        GameDb.Pickups?.recoveryPickups.ToManaged() ?? [];
 
     /// <summary>Les objets passifs (+dégâts, +critique, aura…).</summary>
     private static List<ItemSo> Items => GameDb.Pickups?.itemPickups.ToManaged() ?? [];
 
     /// <summary>Les coffres, les grands comme les petits.</summary>
-    internal static List<PickupSo> Chests => GameDb.Pickups?.chestPickups.ToManaged().Select(p => (PickupSo)p).ToList() ?? [];
+    internal static List<PickupSo> Chests => GameDb.Pickups?.chestPickups.ToManaged() ?? [];
 
     /// <summary>Les secrets du catalogue.</summary>
-    internal static List<PickupSo> Glitches => GameDb.Pickups?.glitchPickups.ToManaged().Select(p => (PickupSo)p).ToList() ?? [];
+    internal static List<PickupSo> Glitches => GameDb.Pickups?.glitchPickups.ToManaged() ?? [];
 
     /// <summary>Le fruit n° i (0..3), dans l'ordre des couleurs du Jackpot.</summary>
     internal static PickupSo Fruit(int index)
