@@ -990,7 +990,7 @@ public sealed class JackpotMod : SwarmKitMod
                 bus.getChannelGroup(ref group);
             }
             if (group.hasHandle()) return group;
-            SwarmKitLog.Warn("Jackpot : bus « bus:/Master/Sound » sans groupe de canaux, voix sur le canal maître (volume des options ignoré).");
+            SwarmKitLog.Warn($"Jackpot : bus « {SoundBus} » sans groupe de canaux, voix sur le canal maître (volume des options ignoré).");
         }
         catch (Exception e) { SwarmKitLog.Error($"Jackpot : bus « {SoundBus} »", e); }
 

@@ -72,7 +72,8 @@ internal sealed class BlackHole
     private const float Shrink = 0.50f;
     private const float GlowScale = 1.50f; // 50% plus grande
     /// <summary>
-    /// Radius of the random circle around the target player where Spread places each pickup.
+    /// Radius of the ring around the player that Tick pulls the pickups onto, and of the random
+    /// circle around the target player where Spread places each pickup.
     /// </summary>
     private const float Reach = 5f;
 
@@ -286,7 +287,7 @@ internal sealed class BlackHole
                 float e = t * t;                                        // accélère en tombant dedans
                 // Pickups converge on a ring of radius 5 around the player, not on its centre;
                 // with Radius 13 and e = 0.25 the radius is 11.
-                float radius = Mathf.Lerp(p.Radius, 5f, e);
+                float radius = Mathf.Lerp(p.Radius, Reach, e);
                 // Over the whole pull the angle decreases by Turns full revolutions.
                 float angle  = p.Angle - p.Turns * 2f * MathF.PI * e;   // la spirale se resserre
                 p.Pickup.transform.position = origin + new Vector3(

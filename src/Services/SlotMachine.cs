@@ -22,16 +22,16 @@ namespace SwarmKit.Jackpot.Services;
 /// <summary>Le rouleau au-dessus de ton écran (bas-droite) : trois colonnes de symboles, ralenties chacune après l'autre, qui bondissent en s'arrêtant.</summary>
 internal sealed class SlotMachine
 {
-    private const float Card = 104f;
+    private const float CardWidth = 104f;
     private const float CardHeight = 146f;
-    private const float CardInset = 10f;
+    private const float StartRange = 10f;
     private const float Gap = 12f;
     private const float LabelHeight = 34f;
     private const float SymbolSize = 84f;
     /// <summary>
     /// 12 + 3 × (104 + 12) = 360 px wide; Height is 146 + 34 + 24 = 204 px.
     /// </summary>
-    private const float Width = Gap + 3 * (Card + Gap);
+    private const float Width = Gap + 3 * (CardWidth + Gap);
     private const float Height = CardHeight + LabelHeight + 24f;
 
     private const float SlideTime = 0.3f;
@@ -84,7 +84,7 @@ internal sealed class SlotMachine
             // Drops the previous spin's cards, including its preset landing symbols.
             reel.Seq.Clear();
             // Starting position anywhere in [0, 10) cards, drawn separately for each reel.
-            reel.Pos = Random.Range(0, CardInset);
+            reel.Pos = Random.Range(0, StartRange);
             reel.Stopping = false;
         }
         if (_label == null || _root == null)
@@ -248,9 +248,9 @@ internal sealed class SlotMachine
             GameObject window = UiBuilder.CreateChild(_root.transform, $"Rouleau {r}");
             RectTransform rect = window.GetComponent<RectTransform>();
             rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
-            rect.sizeDelta = new Vector2(Card, CardHeight);
+            rect.sizeDelta = new Vector2(CardWidth, CardHeight);
             // Reel windows hang from the top-left at x = 12, 128 and 244, 12 px below the top.
-            rect.anchoredPosition = new Vector2(Gap + r * (Card + Gap), -12f);
+            rect.anchoredPosition = new Vector2(Gap + r * (CardWidth + Gap), -Gap);
 
             // L'or se voit tout autour par écart : la carte sombre est posée dessus, en retrait.
             AddCard(window, Gold, 0f);
