@@ -39,7 +39,7 @@ using Hud = SwarmKit.UI.Services.Hud;
 using Localization = SwarmKit.Data.Services.Localization;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
-using Texts = System.Collections.Generic.Dictionary<string, (string Name, string French, string English)>;
+using Texts = System.Collections.Generic.Dictionary<string, (string French, string English, string Description)>;
 using UiImages = SwarmKit.UI.Services.UiImages;
 
 [assembly: MelonInfo(typeof(SwarmKit.Jackpot.JackpotMod), "Jackpot", SwarmKit.BuildStamp.Version, "SwarmKit")]
