@@ -533,8 +533,6 @@ public sealed class JackpotMod : SwarmKitMod
         // waits.
         if (_slot.Busy) return;
 
-        JackpotEvent draw;
-        bool win, tick;
         if (!Coop.Host)
         {
             // The host decides for everyone: a client only plays the spins it receives.
@@ -545,10 +543,10 @@ public sealed class JackpotMod : SwarmKitMod
             return;
         }
 
-        draw = Requested();
-        win = draw != null;
+        var draw = Requested();
+        var win = draw != null;
         // Without auto spin, only a key gets the host past here.
-        tick = Input.GetKeyDown(SpinKey) || (_autoSpin?.Value ?? false) && _clock >= _next;
+        var tick = Input.GetKeyDown(SpinKey) || (_autoSpin?.Value ?? false) && _clock >= _next;
         if (draw == null && !tick) return;
         var rng = new System.Random();
         if (draw == null)
@@ -895,16 +893,13 @@ public sealed class JackpotMod : SwarmKitMod
             return;
         }
 
-        if (!Game.IsCoop)
+        // Solo uses Coop.Enemies and its WaveSpawnCoroutine; when it is missing, a warning is
+        // logged.
+        var spawner = Coop.Enemies;
+        if (spawner != null)
         {
-            // Solo uses Coop.Enemies and its WaveSpawnCoroutine; when it is missing, a warning is
-            // logged.
-            var spawner = Coop.Enemies;
-            if (spawner != null)
-            {
-                spawner.StartCoroutine(spawner.WaveSpawnCoroutine(wave));
-                return;
-            }
+            spawner.StartCoroutine(spawner.WaveSpawnCoroutine(wave));
+            return;
         }
 
         SwarmKitLog.Warn($"Jackpot : impossible de faire apparaître « {tem} ».");
