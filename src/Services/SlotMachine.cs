@@ -82,7 +82,7 @@ internal sealed class SlotMachine
         foreach (SlotReel reel in _reels)
         {
             // Drops the previous spin's cards, including its preset landing symbols.
-            reel.Seq.Clear();
+            reel.Cards.Clear();
             // Starting position anywhere in [0, 10) cards, drawn separately for each reel.
             reel.Pos = Random.Range(0, StartRange);
             reel.Stopping = false;
@@ -130,7 +130,7 @@ internal sealed class SlotMachine
                     // (floor(Pos) and the next), so presetting its symbol causes no visible swap.
                     // Example: Pos 15.3 gives Land 20.
                     reel.Land = Mathf.FloorToInt(reel.Pos) + 5;
-                    reel.Seq[reel.Land] = _results[i];      // c'est ce symbole-là qui fige au landing
+                    reel.Cards[reel.Land] = _results[i];      // c'est ce symbole-là qui fige au landing
                 }
                 float t = Mathf.Clamp01((_age - stop) / LandTime);
                 // EaseOutBack overshoots slightly past Land before settling, which is the bounce;
@@ -174,8 +174,8 @@ internal sealed class SlotMachine
         // above at y 109.5.
         int k = Mathf.FloorToInt(reel.Pos);
         float frac = reel.Pos - k;
-        Show(reel.A, Symbol(reel, k), y: -frac * CardHeight);
-        Show(reel.B, Symbol(reel, k + 1), y: (1f - frac) * CardHeight);
+        Show(reel.Current, Symbol(reel, k), y: -frac * CardHeight);
+        Show(reel.Next, Symbol(reel, k + 1), y: (1f - frac) * CardHeight);
     }
 
     private void Show(Image[] slots, int symbol, float y)
@@ -211,8 +211,8 @@ internal sealed class SlotMachine
     {
         // Unseen cards get a random index from 0 to _symbols.Length − 1; the preset landing card
         // is found here and kept.
-        if (!reel.Seq.TryGetValue(k, out int value))
-            reel.Seq[k] = value = Random.Range(0, _symbols.Length);
+        if (!reel.Cards.TryGetValue(k, out int value))
+            reel.Cards[k] = value = Random.Range(0, _symbols.Length);
         return value;
     }
 
@@ -262,9 +262,9 @@ internal sealed class SlotMachine
             // edge.
             window.AddComponent<RectMask2D>();
 
-            // Four slots per drawn card, the most a symbol can show: A for the current card, B for
-            // the next.
-            _reels[r] = new SlotReel { A = [.. Enumerable.Range(0, 4).Select(k => Symbol(window.transform, $"A{k}"))], B = [.. Enumerable.Range(0, 4).Select(k => Symbol(window.transform, $"B{k}"))] };
+            // Four slots per drawn card, the most a symbol can show: Current for the current card, Next
+            // for the next.
+            _reels[r] = new SlotReel { Current = [.. Enumerable.Range(0, 4).Select(k => Symbol(window.transform, $"A{k}"))], Next = [.. Enumerable.Range(0, 4).Select(k => Symbol(window.transform, $"B{k}"))] };
         }
 
         _label = UiBuilder.AddLabel(_root.transform, "Résultat", "", null, fontSize: 22f, alignment: TextAlignmentOptions.Center);
