@@ -1,7 +1,7 @@
 /*
- * Jobs 11 and 12: the coop host sends its spins to the modded clients and its effects reach every
- * player; a client replays the host's spins and refuses what it cannot read. The other side is a
- * bare peer on loopback that speaks the stand-in network's lines.
+ * The coop host sends its spins to the modded clients and its effects reach every player; a
+ * client replays the host's spins and refuses what it cannot read. The other side is a bare peer
+ * on loopback that speaks the stand-in network's lines.
  */
 using System.Net;
 using System.Net.Sockets;

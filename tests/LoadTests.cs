@@ -1,6 +1,6 @@
 /*
- * Job 1: MelonLoader loads the mod, which creates its settings, extracts its sounds, is patched,
- * and names its settings in the game's language once the game is ready.
+ * MelonLoader loads the mod, which creates its settings, extracts its sounds, is patched, and
+ * names its settings in the game's language once the game is ready.
  */
 using Example;
 using Xunit;

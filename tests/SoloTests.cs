@@ -1,5 +1,5 @@
 /*
- * The jobs of a solo run, each through the mod as the example loads it.
+ * A solo run's events, keys and alerts, each through the mod as the example loads it.
  */
 using Example;
 using Il2CppContent.Scripts.Data_Management.Pickups;
